@@ -552,7 +552,7 @@ namespace dallator
             {
                 word = Marshal.GetActiveObject("Word.Application");
             }
-            catch (COMException)
+            catch (Exception)
             {
                 word = null;
             }
@@ -611,7 +611,7 @@ namespace dallator
             {
                 excel = Marshal.GetActiveObject("Excel.Application");
             }
-            catch (COMException)
+            catch (Exception)
             {
                 excel = null;
             }
@@ -670,7 +670,7 @@ namespace dallator
             {
                 ppoint = Marshal.GetActiveObject("PowerPoint.Application");
             }
-            catch (COMException)
+            catch (Exception)
             {
                 ppoint = null;
             }
