@@ -87,7 +87,7 @@ public class ProgramTests : IDisposable
     public void ReportOnEmptyConfigFindsAdobeAndWritesConfig()
     {
         var reader = MakeFile("reader/AcroRd32.exe");
-        var acrobat = MakeFile("acrobat/Acrobat.exe");
+        MakeFile("acrobat/Acrobat.exe");
         Seed("LocalMachine", @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\AcroRd32.exe", "", reader);
         Seed("CurrentUser", @"Software\Adobe\Adobe Acrobat\DC\InstallPath", "", Path.Combine(tmp, "acrobat"));
 
@@ -98,7 +98,7 @@ public class ProgramTests : IDisposable
         Assert.Matches(@"^<DISPLAY1#PRIMARY#[^#]+#-?\d+#-?\d+#1280#1024#1$", lines[0]);
         Assert.Matches(@"^<DISPLAY2#EXTENDED#[^#]+#-?\d+#-?\d+#800#600#1$", lines[1]);
         Assert.Matches("^<MACHINEID-[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}$", lines[2]);
-        var acrobatFound = acrobat.Replace("/Acrobat.exe", "\\Acrobat.exe");
+        var acrobatFound = Path.Combine(tmp, "acrobat") + "\\Acrobat.exe";
         Assert.Equal(new[] { "<RPDF-" + reader, "<APDF-" + acrobatFound }, lines.Skip(3));
         Assert.Equal(new[] { "DWM-Disabled", "PPT-MISSING", "WORD", "EXCEL" }, Lines(err).Where(l => !l.StartsWith("Could not set X locale")));
         Assert.Equal(new[] { "1", "-", "-", "-", "-", reader, acrobatFound, "-", "-", "-", "-" }, File.ReadAllLines(ConfigFile));
