@@ -542,7 +542,7 @@ namespace dallator
 
         /// <summary>
         /// Attaches to a running Word first and starts one only if none is running. Only a started
-        /// instance is quit, after its path is read.
+        /// instance is quit, after its path is read or when reading it fails.
         /// </summary>
         public static string GetWordPath()
         {
@@ -593,7 +593,18 @@ namespace dallator
                 }
                 catch (Exception)
                 {
-                    //continue
+                    // An instance started here is quit even when reading its Path failed.
+                    if (word_m)
+                    {
+                        try
+                        {
+                            ((dynamic)word).Quit();
+                        }
+                        catch (Exception)
+                        {
+                            //continue
+                        }
+                    }
                 }
             }
             return "-";
@@ -651,7 +662,18 @@ namespace dallator
                 }
                 catch (Exception)
                 {
-                    //continue
+                    // An instance started here is quit even when reading its Path failed.
+                    if (excel_m)
+                    {
+                        try
+                        {
+                            ((dynamic)excel).Quit();
+                        }
+                        catch (Exception)
+                        {
+                            //continue
+                        }
+                    }
                 }
             }
             return "-";
