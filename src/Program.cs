@@ -557,14 +557,14 @@ namespace dallator
                 word = null;
             }
 
-            if (!(word != null))
+            if (word == null)
             {
                 try
                 {
                     Type word_type = Type.GetTypeFromProgID("Word.Application");
                     if (word_type != null)
                     {
-                        word = (dynamic)Activator.CreateInstance(word_type);
+                        word = Activator.CreateInstance(word_type);
                         word_m = true;
                     }
                 }
@@ -574,7 +574,7 @@ namespace dallator
                 }
             }
 
-            if ((word != null))
+            if (word != null)
             {
                 try
                 {
@@ -634,7 +634,7 @@ namespace dallator
                     Type excel_type = Type.GetTypeFromProgID("Excel.Application");
                     if (excel_type != null)
                     {
-                        excel = (dynamic)Activator.CreateInstance(excel_type);
+                        excel = Activator.CreateInstance(excel_type);
                         excel_m = true;
                     }
                 }
@@ -644,7 +644,7 @@ namespace dallator
                 }
             }
 
-            if ((excel != null))
+            if (excel != null)
             {
                 try
                 {
@@ -704,7 +704,7 @@ namespace dallator
                     Type pp_type = Type.GetTypeFromProgID("PowerPoint.Application");
                     if (pp_type != null)
                     {
-                        ppoint = (dynamic) Activator.CreateInstance(pp_type);
+                        ppoint = Activator.CreateInstance(pp_type);
                         ppt_m = true;
                     }
                 }
@@ -714,7 +714,7 @@ namespace dallator
                 }
             }
             
-            if ((ppoint != null))
+            if (ppoint != null)
             {
                 try
                 {
@@ -737,11 +737,11 @@ namespace dallator
                         output[1] = ver;
                         // Only the 32- and 64-bit codes set the bits field. Any other binary type
                         // leaves it "-".
-                        if((uint)b == (uint)BinaryType.SCS_32BIT_BINARY)
+                        if(b == BinaryType.SCS_32BIT_BINARY)
                         {
                             output[2] = "32";
                         }
-                        else if((uint)b == (uint)BinaryType.SCS_64BIT_BINARY)
+                        else if(b == BinaryType.SCS_64BIT_BINARY)
                         {
                             output[2] = "64";
                         }
@@ -822,13 +822,10 @@ namespace dallator
 
         public static void GetDpi(Screen screen, DpiType dpiType, out uint dpiX, out uint dpiY)
         {
-            uint _dpiX, _dpiY;
             // A point one pixel inside the top-left corner maps to this screen. Flag 2 falls back
             // to the nearest monitor if the point hits none.
             IntPtr monitorHandle = Program.MonitorFromPoint(new Point(screen.Bounds.Left + 1, screen.Bounds.Top + 1), 2);  // MONITOR_DEFAULTTONEAREST
-            GetDpiForMonitor(monitorHandle, dpiType, out _dpiX, out _dpiY);
-            dpiX = _dpiX;
-            dpiY = _dpiY;
+            GetDpiForMonitor(monitorHandle, dpiType, out dpiX, out dpiY);
         }
 
         private enum _Process_DPI_Awareness
