@@ -546,7 +546,7 @@ namespace dallator
         /// </summary>
         public static string GetWordPath()
         {
-            bool word_m = false;
+            bool wordStarted = false;
             object word;
             try
             {
@@ -565,7 +565,7 @@ namespace dallator
                     if (word_type != null)
                     {
                         word = Activator.CreateInstance(word_type);
-                        word_m = true;
+                        wordStarted = true;
                     }
                 }
                 catch (Exception)
@@ -581,7 +581,7 @@ namespace dallator
                     dynamic dword = word;
                     // Path is read before Quit, since the object cannot be queried after it exits.
                     string path = dword.Path + "\\WINWORD.EXE";
-                    if (word_m)
+                    if (wordStarted)
                     {
                         dword.Quit();
                     }
@@ -594,7 +594,7 @@ namespace dallator
                 catch (Exception)
                 {
                     // An instance started here is quit even when reading its Path failed.
-                    if (word_m)
+                    if (wordStarted)
                     {
                         try
                         {
@@ -616,7 +616,7 @@ namespace dallator
         /// </summary>
         public static string GetExcelPath()
         {
-            bool excel_m = false;
+            bool excelStarted = false;
             object excel;
             try
             {
@@ -635,7 +635,7 @@ namespace dallator
                     if (excel_type != null)
                     {
                         excel = Activator.CreateInstance(excel_type);
-                        excel_m = true;
+                        excelStarted = true;
                     }
                 }
                 catch (Exception)
@@ -650,7 +650,7 @@ namespace dallator
                 {
                     dynamic dexcel = excel;
                     string path = dexcel.Path + "\\EXCEL.EXE";
-                    if (excel_m)
+                    if (excelStarted)
                     {
                         dexcel.Quit();
                     }
@@ -663,7 +663,7 @@ namespace dallator
                 catch (Exception)
                 {
                     // An instance started here is quit even when reading its Path failed.
-                    if (excel_m)
+                    if (excelStarted)
                     {
                         try
                         {
@@ -686,7 +686,7 @@ namespace dallator
         public static string[] GetPowerPointInfo()
         {
             string[] output = { "-", "-", "-" };
-            bool ppt_m = false;
+            bool powerPointStarted = false;
             object ppoint;
             try
             {
@@ -705,7 +705,7 @@ namespace dallator
                     if (pp_type != null)
                     {
                         ppoint = Activator.CreateInstance(pp_type);
-                        ppt_m = true;
+                        powerPointStarted = true;
                     }
                 }
                 catch (Exception)
@@ -756,7 +756,7 @@ namespace dallator
                 // Quit is kept outside the first try so that an instance this method started is
                 // closed even when reading its properties failed. An instance that was already
                 // running is left open.
-                if (ppt_m) { 
+                if (powerPointStarted) { 
                     try
                     {
                         dynamic dPpoint = ppoint;
