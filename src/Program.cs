@@ -326,18 +326,18 @@ namespace dallator
                 RegistryKey rk32 = localMachineX86.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography", RegistryKeyPermissionCheck.ReadSubTree);
                 // If either view lacks the key, OpenSubKey returns null and the call throws. The
                 // catch then keeps whatever machineId was set before the throw.
-                object directoryEntryValue = rk64.GetValue("MachineGuid", "default");
-                object directoryEntryValue2 = rk32.GetValue("MachineGuid", "default");
+                object machineGuid64 = rk64.GetValue("MachineGuid", "default");
+                object machineGuid32 = rk32.GetValue("MachineGuid", "default");
 
-                if (directoryEntryValue != null && directoryEntryValue.ToString() != "default")
+                if (machineGuid64 != null && machineGuid64.ToString() != "default")
                 {
-                    machineId = directoryEntryValue.ToString();
+                    machineId = machineGuid64.ToString();
                 }
                 // When both registry views hold a MachineGuid, the 32-bit view overrides the
                 // 64-bit one.
-                if (directoryEntryValue2 != null && directoryEntryValue2.ToString() != "default")
+                if (machineGuid32 != null && machineGuid32.ToString() != "default")
                 {
-                    machineId = directoryEntryValue2.ToString();
+                    machineId = machineGuid32.ToString();
                 }
             }
             catch (Exception)
@@ -349,10 +349,10 @@ namespace dallator
             {
                 var localMachineX64Win = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                 var rk64Win = localMachineX64Win.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
-                object directoryEntryValueWin = rk64Win?.GetValue("DigitalProductId");
-                if (directoryEntryValueWin != null)
+                object digitalProductId = rk64Win?.GetValue("DigitalProductId");
+                if (digitalProductId != null)
                 {
-                    byte[] ba = (byte[])directoryEntryValueWin;
+                    byte[] ba = (byte[])digitalProductId;
                     // The product id bytes become uppercase hex with a 0x prefix and are appended
                     // to the GUID before hashing, so both inputs affect the identifier.
                     winId = "0x" + ByteArrayToString(ba).ToUpper();
@@ -434,10 +434,10 @@ namespace dallator
             {
                 var localMachineX64View = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                 var subKeyGlobalApps = localMachineX64View.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\" + exeName + ".exe");
-                object directoryEntryValue = subKeyGlobalApps?.GetValue("");
-                if (directoryEntryValue != null)
+                object registryValue = subKeyGlobalApps?.GetValue("");
+                if (registryValue != null)
                 {
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString());
+                    FileInfo fi = new FileInfo(registryValue.ToString());
                     if (fi.Exists)
                     {
                         return fi.ToString();
@@ -454,12 +454,12 @@ namespace dallator
             try
             {
                 var currentUserView = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                var subKeySuggestedAppsMachine = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\DC\\InstallPath");
-                object directoryEntryValue = subKeySuggestedAppsMachine?.GetValue("");
+                var subKeyInstallPath = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\DC\\InstallPath");
+                object registryValue = subKeyInstallPath?.GetValue("");
 
-                if (directoryEntryValue != null)
+                if (registryValue != null)
                 {
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString() + "\\" + exeName + ".exe");
+                    FileInfo fi = new FileInfo(registryValue.ToString() + "\\" + exeName + ".exe");
                     if (fi.Exists)
                     {
                         return fi.ToString();
@@ -474,12 +474,12 @@ namespace dallator
             try
             {
                 var currentUserView = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                var subKeySuggestedAppsMachine = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\11.0\\InstallPath");
-                object directoryEntryValue = subKeySuggestedAppsMachine?.GetValue("");
+                var subKeyInstallPath = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\11.0\\InstallPath");
+                object registryValue = subKeyInstallPath?.GetValue("");
 
-                if (directoryEntryValue != null)
+                if (registryValue != null)
                 {
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString() + "\\" + exeName + ".exe");
+                    FileInfo fi = new FileInfo(registryValue.ToString() + "\\" + exeName + ".exe");
                     if (fi.Exists)
                     {
                         return fi.ToString();
@@ -494,12 +494,12 @@ namespace dallator
             try
             {
                 var currentUserView = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                var subKeySuggestedAppsMachine = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\10.0\\InstallPath");
-                object directoryEntryValue = subKeySuggestedAppsMachine?.GetValue("");
+                var subKeyInstallPath = currentUserView.OpenSubKey("Software\\Adobe\\" + productName + "\\10.0\\InstallPath");
+                object registryValue = subKeyInstallPath?.GetValue("");
 
-                if (directoryEntryValue != null)
+                if (registryValue != null)
                 {
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString() + "\\" + exeName + ".exe");
+                    FileInfo fi = new FileInfo(registryValue.ToString() + "\\" + exeName + ".exe");
                     if (fi.Exists)
                     {
                         return fi.ToString();
@@ -514,18 +514,18 @@ namespace dallator
             //if not found let's go the acrobat way..
             try
             {
-                var localMachineView = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                var subKeyGlobalApps = localMachineView.OpenSubKey("acrobat\\shell\\open\\command");
-                object directoryEntryValue = subKeyGlobalApps?.GetValue("");
+                var classesRootView = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                var subKeyOpenCommand = classesRootView.OpenSubKey("acrobat\\shell\\open\\command");
+                object registryValue = subKeyOpenCommand?.GetValue("");
                 // The handler is accepted only when its command names the requested executable, so
                 // the Reader lookup will not return Acrobat's handler and vice versa.
-                if (directoryEntryValue != null && directoryEntryValue.ToString().Contains(exeName + ".exe"))
+                if (registryValue != null && registryValue.ToString().Contains(exeName + ".exe"))
                 {
                     // This drops the first character and the last ten of the command value. It
                     // only yields a path when the value has that exact framing, and the Exists
                     // check rejects anything else. A value shorter than eleven characters throws,
                     // and the catch absorbs it.
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString().Substring(1, directoryEntryValue.ToString().Length - 11));
+                    FileInfo fi = new FileInfo(registryValue.ToString().Substring(1, registryValue.ToString().Length - 11));
                     if (fi.Exists)
                     {
                         return fi.ToString();
@@ -776,14 +776,14 @@ namespace dallator
             //try to look in app paths
             try
             {
-                var localMachineView = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                var subKeyGlobalApps = localMachineView.OpenSubKey(@"PowerPointViewer.Show.12\shell\Open\command");
-                object directoryEntryValue = subKeyGlobalApps?.GetValue("");
-                if (directoryEntryValue != null)
+                var classesRootView = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                var subKeyOpenCommand = classesRootView.OpenSubKey(@"PowerPointViewer.Show.12\shell\Open\command");
+                object registryValue = subKeyOpenCommand?.GetValue("");
+                if (registryValue != null)
                 {
                     // This drops the last five characters of the command before treating it as a
                     // path.
-                    FileInfo fi = new FileInfo(directoryEntryValue.ToString().Substring(0, directoryEntryValue.ToString().Length - 5));
+                    FileInfo fi = new FileInfo(registryValue.ToString().Substring(0, registryValue.ToString().Length - 5));
                     if (fi.Exists)
                     {
                         // Re-reading the name from the directory returns the file name with its
